@@ -5,7 +5,7 @@ public class SetupTests
     const string Menu = @"Software\Classes\RangerConverter.Menu\shell\";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RangerConverter";
     static readonly string[] Modes = ["jpg", "png", "webp", "avif", "tiff", "bmp", "gif", "ico", "pdf", "crop", "settings", "about"];
-    static readonly string[] Extensions = File.ReadAllLines(Path.Combine(Machine.Root, "002_part/src/extensions.txt"));
+    static readonly string[] Extensions = File.ReadAllLines(Path.Combine(Machine.Root, "src/extensions.txt"));
 
     static string Extension(string extension) => @"Software\Classes\SystemFileAssociations\" + extension + @"\shell\RangerConverter";
 
