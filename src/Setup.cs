@@ -9,11 +9,13 @@
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -208,15 +210,15 @@ static class Setup
 	/// The check looks up the thumbprint in the machine-wide TrustedPeople store. Passing false to
 	/// Find also counts certificates that are not currently valid.
 	/// </summary>
-	static bool CertificateTrusted(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+	static bool CertificateTrusted(X509Certificate2 certificate)
 	{
-		var store = new System.Security.Cryptography.X509Certificates.X509Store(
-			System.Security.Cryptography.X509Certificates.StoreName.TrustedPeople,
-			System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
-		store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
+		var store = new X509Store(
+			StoreName.TrustedPeople,
+			StoreLocation.LocalMachine);
+		store.Open(OpenFlags.ReadOnly);
 		try {
 			return store.Certificates.Find(
-				System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint,
+				X509FindType.FindByThumbprint,
 				certificate.Thumbprint, false).Count > 0;
 		} finally { store.Close(); }
 	}
@@ -232,7 +234,7 @@ static class Setup
 		if (!File.Exists(msix)) return classicOnly;
 
 		// The package is only installed once its certificate is in LocalMachine\TrustedPeople.
-		var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
+		var certificate = new X509Certificate2(cert);
 		if (!CertificateTrusted(certificate))
 		{
 			// Silent runs never raise an elevation prompt, so without an already trusted
@@ -247,7 +249,7 @@ static class Setup
 			// Win32Exception is raised when the elevation prompt is refused. The store is checked
 			// again afterwards rather than trusting certutil's outcome.
 			try { using (var process = Process.Start(certutil)) process.WaitForExit(); }
-			catch (System.ComponentModel.Win32Exception) { }
+			catch (Win32Exception) { }
 			if (!CertificateTrusted(certificate))
 				return T("The new Windows 11 menu was not enabled (no administrator permission).\n", "O novo menu do Windows 11 não foi ativado (sem permissão de administrador).\n", "Новое меню Windows 11 не подключено (нет разрешения администратора).\n") + classicOnly;
 		}
